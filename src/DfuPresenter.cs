@@ -79,6 +79,8 @@ namespace SOS_tool
             this.availableDevices = new List<RenlabexSerialPortDevice>();
             this.deviceManager.Set_communication_result_owner(this);
             this.deviceManager.Start_device_changes_monitoring();
+            Set_app_language(Read_app_language());
+            deviceManager.SetLanguage(Read_app_language());
             this.deviceManager.Search_for_device();
 
             firmwareFileMainDirectory = RenlabexFileManager.CreateFirmwareDirectory();
@@ -93,9 +95,6 @@ namespace SOS_tool
             }
 
             onlineUpdateManager = new RenlabexOnlineUpdateManager("http://firmware.example/firmware/SOS/psos.txt");
-
-            Set_app_language(Read_app_language());
-            deviceManager.SetLanguage(Read_app_language());
         }
 
         public async void VDeviceSelected(string deviceRecord, int listIndex)
@@ -187,7 +186,7 @@ namespace SOS_tool
                             if (RenlabexFileManager.CheckFileCompatibility(firmwareFilePath, choosenManufacturerId, choosenDeviceType))
                             {
                                 fileIsLoaded = true;
-                                view.Show_firmware_info(SOS_tool.Properties.Messages.File_loaded + " " + firmwareFilePath.Substring(firmwareFilePath.LastIndexOf('\\')), true, false);
+                                view.Show_firmware_info(SOS_tool.Properties.Messages.File_loaded + " " + firmwareFilePath.Substring(firmwareFilePath.LastIndexOf(System.IO.Path.DirectorySeparatorChar)), true, false);
                                 firmwareLabelMessageId = FILE_LOADED;
                                 view.Set_update_button_enabled(true, SOS_tool.Properties.Messages.Update);
                                 updateButtonMessageId = UPDATE;
@@ -757,7 +756,7 @@ namespace SOS_tool
                     view.Show_firmware_info(SOS_tool.Properties.Messages.Select_the_firmware_file, true, false);
                     break;
                 case FILE_LOADED:
-                    view.Show_firmware_info(SOS_tool.Properties.Messages.File_loaded + " " + firmwareFilePath.Substring(firmwareFilePath.LastIndexOf('\\')), true, false);
+                    view.Show_firmware_info(SOS_tool.Properties.Messages.File_loaded + " " + firmwareFilePath.Substring(firmwareFilePath.LastIndexOf(System.IO.Path.DirectorySeparatorChar)), true, false);
                     break;
                 case DfuPresenter.THIS_FILE_IS_NOT_INTENDED_FOR_THIS_DEVICE:
                     this.view.Show_firmware_info(SOS_tool.Properties.Messages.This_file_is_not_intended_for_this_device, true, true);
@@ -839,7 +838,7 @@ namespace SOS_tool
         {
             if (lang == "en")
             {
-                System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en-EN");
+                System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("en");
             }
             if (lang == "pl")
             {

@@ -10,18 +10,18 @@ namespace SOS_tool.Helpers
         public static string CreateFirmwareDirectory()
         {
             string directory = "";
-            DirectoryInfo dirInfo = new DirectoryInfo(@"firmware\");
+            DirectoryInfo dirInfo = new DirectoryInfo("firmware" + Path.DirectorySeparatorChar);
             if (!dirInfo.Exists)
             {
                 try
                 {
                     dirInfo.Create();
-                    directory = @"firmware\";
+                    directory = "firmware" + Path.DirectorySeparatorChar;
                 }
                 catch (Exception) {}
             }
             else {
-                directory = @"firmware\"; 
+                directory = "firmware" + Path.DirectorySeparatorChar; 
             }
 
             return directory;

@@ -112,7 +112,7 @@ namespace SOS_tool.Helpers
         {
             if (lang == "en")
             {
-                Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-EN");
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo("en");
             }
             if (lang == "pl")
             {
@@ -324,7 +324,7 @@ namespace SOS_tool.Helpers
         {
             if (lang == "en")
             {
-                Thread.CurrentThread.CurrentUICulture = new CultureInfo("en-EN");
+                Thread.CurrentThread.CurrentUICulture = new CultureInfo("en");
             }
             if (lang == "pl")
             {
