@@ -189,7 +189,8 @@ namespace SOS_tool
 
         public void Print_message(string msg)
         {
-            OnUiThread(() => messagesTextBox.AppendText(msg));
+            //wiersze LOGV kończą się "\r\r\n": pole tekstowe Mono przestaje wtedy odświeżać się i przewijać
+            OnUiThread(() => messagesTextBox.AppendText(msg.Replace("\r\r\n", "\r\n")));
         }
 
         public void Set_update_button_enabled(bool enabled, string buttonLabel)
