@@ -151,6 +151,7 @@ namespace SOS_tool.Helpers
                             }
 
                             serialPort.PortName = availablePorts[portIndex];
+                            portIndex++;
                             try
                             {
                                 if (!serialPort.IsOpen)
@@ -166,7 +167,6 @@ namespace SOS_tool.Helpers
                                 DataReceivedError("Examine: " + e.Message);
                             }
 
-                            portIndex++;
                             smDiscover = 1;
                             timer = 0;
                         }

@@ -22,17 +22,26 @@ namespace SOS_tool.Tests
         private static Control Start()
         {
             Control control = null;
+            Exception failure = null;
             var ready = new ManualResetEventSlim();
             var thread = new Thread(() =>
             {
-                control = new Control();
-                control.CreateControl();
+                try
+                {
+                    control = new Control();
+                    control.CreateControl();
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                }
                 ready.Set();
-                Application.Run();
+                if (failure == null) Application.Run();
             }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             ready.Wait();
+            if (failure != null) throw failure;
             return control;
         }
 
@@ -81,7 +90,11 @@ namespace SOS_tool.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             var server = Python("webserver.py", port + " " + folder);
-            EventHandler stop = (s, e) => { if (!server.HasExited) server.Kill(); };
+            EventHandler stop = (s, e) =>
+            {
+                if (!server.HasExited) server.Kill();
+                if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            };
             AppDomain.CurrentDomain.DomainUnload += stop; // xunit runs the tests in an AppDomain of their own
             AppDomain.CurrentDomain.ProcessExit += stop;
             Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + port);

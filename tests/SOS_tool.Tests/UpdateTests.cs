@@ -32,7 +32,7 @@ namespace SOS_tool.Tests
             window.Search(() => window.Click("updateButton"));
             Assert.Contains("Flashing memory...", window.Messages);
             Assert.Contains("Flashing ( 88.9% )", Ui.Run(() => shown.ToList()));
-            Assert.Equal("The update has been completed successfully", window.Text("firmwareLabel"));
+            Assert.True("The update has been completed successfully" == window.Text("firmwareLabel"), window.Messages);
             Assert.Equal("Perfect-SOS-AI (RENLABEX System) v1.3 [/dev/ttyUSB0]", Ui.Run(() => window.Get<ComboBox>("devicesComboBox").Items.Cast<string>().Single()));
         }
 
