@@ -158,7 +158,11 @@ namespace SOS_tool.Tests
 
         public string Messages => Text("messagesTextBox");
 
-        public int Count(string text) => (Messages.Length - Messages.Replace(text, "").Length) / text.Length;
+        public int Count(string text)
+        {
+            string messages = Messages; // once: the box may grow between two reads
+            return (messages.Length - messages.Replace(text, "").Length) / text.Length;
+        }
 
         // What a label showed, from now on
         public List<string> Seen(string name)
