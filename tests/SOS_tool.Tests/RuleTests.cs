@@ -54,7 +54,7 @@ namespace SOS_tool.Tests
             Assert.Equal(0x4B37, UniRenlabexManager.Calculate_modbus_crc_v2(check, check.Length));
             foreach (var record in File.ReadLines(firmwareFile).Skip(1).Select(line => line.Split(' ')))
             {
-                byte[] bytes = Enumerable.Range(0, 20).Select(i => System.Convert.ToByte((record[0] + record[1]).Substring(i * 2, 2), 16)).ToArray();
+                byte[] bytes = Hex.Bytes(record[0] + record[1]);
                 Assert.Equal(System.Convert.ToUInt16(record[2], 16), SosProtocolManager.Calculate_modbus_crc_v2(bytes, bytes.Length));
             }
         }

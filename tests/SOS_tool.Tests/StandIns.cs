@@ -113,6 +113,12 @@ namespace SOS_tool.Tests
         }
     }
 
+    static class Hex
+    {
+        // "0A1B..." as bytes, the way a firmware record's address and data are read
+        public static byte[] Bytes(string hex) => Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+    }
+
     static class Private
     {
         public static object Field(object owner, string name) => owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);

@@ -105,7 +105,7 @@ namespace SOS_tool.Tests
             string records = string.Concat(Enumerable.Range(0, 3000).Select(i =>
             {
                 string line = (0x8000 + 16 * i).ToString("X8") + " " + string.Concat(Enumerable.Repeat(((byte)i).ToString("X2"), 16));
-                byte[] bytes = Enumerable.Range(0, 20).Select(b => System.Convert.ToByte(line.Replace(" ", "").Substring(b * 2, 2), 16)).ToArray();
+                byte[] bytes = Hex.Bytes(line.Replace(" ", ""));
                 return line + " " + SosProtocolManager.Calculate_modbus_crc_v2(bytes, 20).ToString("X4") + "\n";
             }));
             using (var device = new Device())
