@@ -584,6 +584,7 @@ namespace SOS_tool
                             updateButtonActive = true;
                             availableDevices[deviceIndex].SetDeviceRunMode((int)eDeviceOperationMode.normal);
                             updateState = -1;
+                            fileReader.Close();
                             timeoutTimer.Dispose();
                             deviceManager.Disconnect_device();
                             deviceManager.Search_for_device();
@@ -859,6 +860,10 @@ namespace SOS_tool
         {
             timeoutTimer.Stop();
             view.Print_message("Timeout time elapsed!!!\r\n");
+            if (fileReader != null)
+            {
+                fileReader.Close();
+            }
             updateState = -1;
             view.Show_firmware_info(SOS_tool.Properties.Messages.Update_error, true, true);
             firmwareLabelMessageId = 6;
@@ -875,6 +880,8 @@ namespace SOS_tool
             view.Print_message("Reconnecting!!!\r\n");
             deviceManager.Reconnect(workingComName);
             updateState = 1;
+            timeoutTimer.Interval = 5000; // the bootloader must call within it
+            timeoutTimer.Start();
             reconnectTimer.Dispose();
         }
 
@@ -929,6 +936,7 @@ namespace SOS_tool
             }
             else
             {
+                fileReader.Close();
                 view.Show_firmware_info(SOS_tool.Properties.Messages.Internal_application_error + " ERR:0001", true, true);
                 firmwareLabelMessageId = 7;
                 internalErrorId = " ERR:0001";

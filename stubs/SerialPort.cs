@@ -14,6 +14,7 @@ namespace System.IO.Ports
         private readonly List<byte> received = new List<byte>();
         private readonly HashSet<string> pathsBeingRead = new HashSet<string>();
         private FileStream output;
+        private string portName;
 
         public event EventHandler DataReceived = (sender, args) => { };
         public event EventHandler ErrorReceived = (sender, args) => { };
@@ -23,7 +24,18 @@ namespace System.IO.Ports
             PortName = portName;
         }
 
-        public string PortName { get; set; }
+        public string PortName
+        {
+            get { return portName; }
+            set
+            {
+                if (IsOpen)
+                {
+                    throw new InvalidOperationException("The port is open."); // as the real one does
+                }
+                portName = value;
+            }
+        }
 
         public bool IsOpen { get; private set; }
 

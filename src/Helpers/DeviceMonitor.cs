@@ -61,6 +61,7 @@ namespace SOS_tool.Helpers
             Marshal.StructureToPtr(devIF, devIFBuffer, false);
 
             RegisterDeviceNotification(Handle, devIFBuffer, DEVICE_NOTIFY_WINDOW_HANDLE);
+            Marshal.FreeHGlobal(devIFBuffer);
         }
         protected override void WndProc(ref Message m)
         {

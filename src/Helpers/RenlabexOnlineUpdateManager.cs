@@ -61,13 +61,17 @@ namespace SOS_tool.Helpers
                     string[] fileRecords = fileContent.Split('\n');
                     foreach (string record in fileRecords)
                     {
+                        if (record.Length < 8)
+                        {
+                            continue; // a blank or short line holds no record
+                        }
                         webManufacturer = Convert.ToInt32(record.Substring(0, 2), 16);
                         webDeviceType = Convert.ToInt32(record.Substring(2, 2), 16);
                         webFirmwareVersion = Convert.ToInt32(record.Substring(4, 2), 16) + ((Convert.ToInt32(record.Substring(6, 2), 16)) << 8);
 
                         if (webManufacturer == manufacturerId && webDeviceType == deviceTypeId)
                         {
-                            firmwareFileName = record.Substring(record.IndexOf(':') + 1);
+                            firmwareFileName = record.Substring(record.IndexOf(':') + 1).Trim();
                             availableFirmwareVersion = webFirmwareVersion;
 
                             break;

@@ -70,8 +70,8 @@ namespace SOS_tool.Helpers
                                     mDiscoveredDevices[availablePorts[portIndex - 1]] = device;
 
                                     NewDeviceFound(device);
-                                    receivedData = "";
                                 }
+                                receivedData = "";
                             }
                         }
                     }
@@ -143,14 +143,14 @@ namespace SOS_tool.Helpers
                 switch (smDiscover)
                 {
                     case 0:
-                        if (portIndex < availablePorts.Length)
+                        if (portIndex < availablePorts.Length && !(worker != null && worker.IsBusy && worker.CancellationPending))
                         {
                             if (!serialPort.PortName.Equals(availablePorts[portIndex])) //if wrong open port
                             {
                                 serialPort.Close();
+                                serialPort.PortName = availablePorts[portIndex];
                             }
 
-                            serialPort.PortName = availablePorts[portIndex];
                             portIndex++;
                             try
                             {
@@ -256,11 +256,14 @@ namespace SOS_tool.Helpers
 
         public void StopSearchingDevices()
         {
-            if (worker != null)
+            if (worker != null && worker.IsBusy)
             {
-                worker.CancelAsync();
+                worker.CancelAsync(); // ExaminePorts stops at the next port and reports it
             }
-            SearchStopped();
+            else
+            {
+                SearchStopped();
+            }
         }
 
         public void SendDataToDevice(byte[] dataToSend, string comPort)

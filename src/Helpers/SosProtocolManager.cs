@@ -82,11 +82,10 @@ namespace SOS_tool.Helpers
                         if (frame.Contains("BERR="))
                         {
                             // Takes exactly two characters after "BERR=", so "BERR=07" gives 7. A
-                            // one-digit value makes Substring throw, which aborts the rest of the
-                            // parse.
-                            var sub = frame.Substring(5, 2);
+                            // one-digit value leaves the field unchanged.
                             try
                             {
+                                var sub = frame.Substring(5, 2);
                                 appData.btlErrCode = Convert.ToInt32(sub);
                             }
                             catch (Exception)
@@ -112,7 +111,7 @@ namespace SOS_tool.Helpers
                             {
                                 // The fixed widths 8, 32 and 4 are counted from each separator. A
                                 // shorter frame throws and aborts the parse. The address and
-                                // checksum are converted as decimal, not hex.
+                                // checksum are hex.
                                 string sub_address = frame.Substring((int)init_position_cut, 8);
                                 string sub_data = frame.Substring((int)start_position_num, 32);
                                 string sum_crc = frame.Substring((int)end_position_cut, 4);
@@ -121,9 +120,9 @@ namespace SOS_tool.Helpers
                                 // message set another value.
                                 appData.btlCmd = 0x02;
 
-                                appData.btlAddr = Convert.ToInt32(sub_address);
+                                appData.btlAddr = Convert.ToInt32(sub_address, 16);
                                 appData.btlData = sub_data;
-                                appData.btlCrc = Convert.ToInt32(sum_crc);
+                                appData.btlCrc = Convert.ToInt32(sum_crc, 16);
                             }
                         }
                         //DEVI=

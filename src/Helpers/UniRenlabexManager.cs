@@ -6,7 +6,7 @@ namespace SOS_tool.Helpers
     /// <summary>
     /// Binary framing for the firmware update channel. A frame is 1F 01 01, then the length low and
     /// high bytes, the payload, and CRC-16/MODBUS over all preceding bytes sent low byte first. A
-    /// message of n characters gives n+7 bytes.
+    /// message of n UTF-8 bytes gives n+7 bytes.
     /// </summary>
     internal class UniRenlabexManager
     {
@@ -23,23 +23,21 @@ namespace SOS_tool.Helpers
 
         public static byte[] SetDataInBuffer(string message)
         {
-            // Sizing and the length field use the character count, while the payload is the UTF-8
-            // byte count. These match only for ASCII text, and a longer encoding overruns the
-            // array.
-            var bytes = new byte[message.Length + 7];
+            // Sizing and the length field use the UTF-8 byte count of the payload.
+            var data = Encoding.GetEncoding(65001).GetBytes(message);
+            var bytes = new byte[data.Length + 7];
             bytes[0] = 0x1F;
             bytes[1] = 0x01;
             bytes[2] = 0x01;
-            bytes[3] = (byte)message.Length;
-            bytes[4] = (byte)(message.Length >> 8);
-            var data = Encoding.GetEncoding(65001).GetBytes(message);
+            bytes[3] = (byte)data.Length;
+            bytes[4] = (byte)(data.Length >> 8);
             for (int i = 0; i < data.Length; i++)
             {
                 bytes[i + 5] = data[i];
             }
-            var crc = Calculate_modbus_crc_v2(bytes, message.Length + 5);
-            bytes[message.Length + 5] = (byte)crc;
-            bytes[message.Length + 6] = (byte)(crc >> 8);
+            var crc = Calculate_modbus_crc_v2(bytes, data.Length + 5);
+            bytes[data.Length + 5] = (byte)crc;
+            bytes[data.Length + 6] = (byte)(crc >> 8);
             return bytes;
         }
 
@@ -145,12 +143,19 @@ namespace SOS_tool.Helpers
                         rxByteBuffer[4] = data[cnt];
                         cnt++;
                         rxState = 5;
+                        if (rxDataSize == 0)
+                        {
+                            rxState = 6;
+                        }
+                        else if (rxDataSize > 995)
+                        {
+                            rxState = 0;
+                        }
                         rxBuffer = new byte[1000];
                         rxBufferIndex = 0;
                         break;
-                    // A length of zero is never matched here, because the index is already 1 when
-                    // first compared. The 1000-byte buffers overflow for a declared size above
-                    // 995.
+                    // An empty payload goes straight to the CRC. A declared size above 995, more
+                    // than the 1000-byte buffers hold after the header, drops the frame.
                     case 5:
                         rxBuffer[rxBufferIndex] = data[cnt];
                         rxByteBuffer[rxBufferIndex + 5] = data[cnt];
@@ -175,10 +180,8 @@ namespace SOS_tool.Helpers
                             var calCrc = Calculate_modbus_crc_v2(rxByteBuffer, rxDataSize + 5);
                             if (calCrc == rxDataCrc)
                             {
-                                // The payload is decoded with code page 65000 (UTF-7), while
-                                // sending uses UTF-8. The full 1000-byte buffer is decoded, so
-                                // trailing zero bytes become part of the returned string.
-                                strFrame = Encoding.GetEncoding(65000).GetString(rxBuffer);
+                                // The payload is decoded as UTF-8, as sending encodes it.
+                                strFrame = Encoding.GetEncoding(65001).GetString(rxBuffer, 0, rxDataSize);
                             }
                         }
                         catch (Exception)

@@ -106,6 +106,29 @@ namespace SOS_tool.Tests
         }
 
         [Fact]
+        public void A_search_drops_lines_that_are_no_answer_and_a_stop_ends_it_once()
+        {
+            using (new Device())
+            using (new Device(number: 1))
+            {
+                var watcher = new RenlabexSerialPortWatcher();
+                int stopped = 0;
+                watcher.SearchStopped += () => stopped++;
+                watcher.StartSearchingDevicesAsync(SosProtocolManager.SetDataInBuffer("#SENS=50"), "#DETY=").Wait();
+                var found = watcher.StartSearchingDevicesAsync(SosProtocolManager.SetDataInBuffer("#GETA?"), "#DETY=").Result;
+                Assert.All(found, device => Assert.StartsWith("#DETY=", device.Config));
+                Assert.Equal(2, found.Count);
+
+                stopped = 0;
+                watcher.StartSearchingDevices(SosProtocolManager.SetDataInBuffer("#GETA?"), "#DETY=");
+                watcher.StopSearchingDevices();
+                Thread.Sleep(1500);
+                Assert.Equal(1, stopped);
+                Assert.True(watcher.DiscoveredDevices.Count < 2);
+            }
+        }
+
+        [Fact]
         public void A_device_change_message_starts_a_new_search()
         {
             using (new Device())

@@ -26,6 +26,7 @@ namespace SOS_tool.Tests
             var read = SosProtocolManager.ParseAPP("#BCMD=4#VERI:00008000.00070E151C232A31383F464D545B6269,AE1D\r");
             Assert.Equal(2, read.GetCommandStatus());
             Assert.Equal("00070E151C232A31383F464D545B6269", read.btlData);
+            Assert.Equal(new[] { 0x8000, 0xAE1D }, new[] { read.btlAddr, read.btlCrc });
             Assert.Equal(0, SosProtocolManager.ParseAPP("#VERI=broken\r").GetCommandStatus());
         }
 
@@ -83,11 +84,18 @@ namespace SOS_tool.Tests
             byte[] frame = UniRenlabexManager.SetDataInBuffer("990100&xx04=3&xx02=00001000");
             Assert.Equal(new byte[] { 0x1F, 0x01, 0x01, 27, 0 }, frame.Take(5).ToArray());
             Assert.Equal("", UniRenlabexManager.ParseTR(frame.Take(9).ToArray()));
-            string payload = UniRenlabexManager.ParseTR(frame.Skip(9).ToArray()).TrimEnd('\0');
+            string payload = UniRenlabexManager.ParseTR(frame.Skip(9).ToArray());
             Assert.Equal("990100&xx04=3&xx02=00001000", payload);
             var content = UniRenlabexManager.ParseAPP(payload);
             Assert.Equal(3, content.GetCommandStatus());
             Assert.Equal(0x1000u, content.GetAddress());
+
+            // an empty payload, and a length more than the buffers hold, leave the next frame whole
+            Assert.Equal(payload, UniRenlabexManager.ParseTR(UniRenlabexManager.SetDataInBuffer("").Concat(frame).ToArray()));
+            Assert.Equal(payload, UniRenlabexManager.ParseTR(new byte[] { 0x1F, 0x01, 0x01, 0xE4, 0x03 }.Concat(frame).ToArray()));
+            byte[] polish = UniRenlabexManager.SetDataInBuffer("zażółć");
+            Assert.Equal(new byte[] { 10, 0 }, polish.Skip(3).Take(2).ToArray());
+            Assert.Equal("zażółć", UniRenlabexManager.ParseTR(polish));
 
             frame[frame.Length - 1] ^= 1;
             Assert.Equal("", UniRenlabexManager.ParseTR(frame));

@@ -128,9 +128,9 @@ namespace SOS_tool.Tests
     {
         private readonly Process process;
 
-        public Device(string firmware = "0102")
+        public Device(string firmware = "0102", int number = 0)
         {
-            process = Stubs.Python("device.py", "0 --firmware " + firmware);
+            process = Stubs.Python("device.py", number + " --firmware " + firmware);
         }
 
         public void Pause() => Signal("STOP");

@@ -17,6 +17,22 @@ namespace SOS_tool.Tests
             return path;
         }
 
+        // The web server's list reads the given text while run runs.
+        private static void WithList(string text, System.Action run)
+        {
+            string list = Path.Combine(Stubs.FirmwareFolder, "psos.txt");
+            string listed = File.ReadAllText(list);
+            File.WriteAllText(list, text);
+            try
+            {
+                run();
+            }
+            finally
+            {
+                File.WriteAllText(list, listed);
+            }
+        }
+
         private static void LoadFile(Window window, string path)
         {
             window.Check("fromFileCheckBox", true);
@@ -66,23 +82,23 @@ namespace SOS_tool.Tests
         {
             string downloaded = Path.Combine("firmware", "psos_0103.txt");
             File.Delete(downloaded);
-            using (new Device())
-            using (var window = new Window())
+            WithList("01010301:psos_0103.txt\r\n", () => // with line ends as written on Windows
             {
-                window.SelectDevice();
-                window.WaitFor(() => window.Text("firmwareLabel") == "Firmware update file is available v1.3");
-                UpdateToVersion13(window);
-                Assert.Equal(File.ReadAllText(firmwareFile), File.ReadAllText(downloaded));
-            }
+                using (new Device())
+                using (var window = new Window())
+                {
+                    window.SelectDevice();
+                    window.WaitFor(() => window.Text("firmwareLabel") == "Firmware update file is available v1.3");
+                    UpdateToVersion13(window);
+                    Assert.Equal(File.ReadAllText(firmwareFile), File.ReadAllText(downloaded));
+                }
+            });
         }
 
         [Fact]
         public void Without_a_listed_file_no_firmware_is_offered()
         {
-            string list = Path.Combine(Stubs.FirmwareFolder, "psos.txt");
-            string listed = File.ReadAllText(list);
-            File.WriteAllText(list, "02010301:psos_0103.txt\n");
-            try
+            WithList("02010301:psos_0103.txt\n", () =>
             {
                 using (new Device())
                 using (var window = new Window())
@@ -91,15 +107,13 @@ namespace SOS_tool.Tests
                     window.WaitFor(() => window.Text("firmwareLabel") == "No suitable firmware file found");
                     Assert.False(Ui.Run(() => window.Get<Button>("updateButton").Enabled));
                 }
-            }
-            finally
-            {
-                File.WriteAllText(list, listed);
-            }
+            });
         }
 
-        [Fact]
-        public void A_device_that_goes_silent_during_the_update_ends_in_the_update_error()
+        [Theory]
+        [InlineData("Waiting for reconnect...")]
+        [InlineData("Flashing memory...")]
+        public void A_device_that_goes_silent_during_the_update_ends_in_the_update_error(string silentAfter)
         {
             // enough records that the device can be stopped while they are flashed
             string records = string.Concat(Enumerable.Range(0, 3000).Select(i =>
@@ -115,7 +129,7 @@ namespace SOS_tool.Tests
                 window.WaitFor(() => window.Text("updateButton") == "Update");
                 var shown = window.Seen("firmwareLabel");
                 window.Click("updateButton");
-                window.WaitFor(() => window.Text("firmwareLabel").StartsWith("Flashing"));
+                window.WaitFor(() => window.Messages.Contains(silentAfter));
                 window.Search(device.Pause);
                 Assert.Contains("Timeout time elapsed!!!", window.Messages);
                 Assert.Contains("An error has occurred. Try to update again", Ui.Run(() => shown.ToList()));
