@@ -90,7 +90,7 @@ namespace SOS_tool
                 this.view.Show_firmware_info(SOS_tool.Properties.Messages.Unable_to_create_directory_for_firmware_file, true, true);
                 firmwareLabelMessageId = UNABLE_TO_CREATE_DIRECTORY;
                 view.Set_update_button_enabled(false, SOS_tool.Properties.Messages.Update);
-                updateButtonMessageId = UNABLE_TO_CREATE_DIRECTORY;
+                updateButtonMessageId = UPDATE;
                 updateButtonActive = false;
             }
 
@@ -866,7 +866,7 @@ namespace SOS_tool
             }
             updateState = -1;
             view.Show_firmware_info(SOS_tool.Properties.Messages.Update_error, true, true);
-            firmwareLabelMessageId = 6;
+            firmwareLabelMessageId = UPDATE_ERROR;
             view.Set_update_button_enabled(true, SOS_tool.Properties.Messages.Update);
             updateButtonMessageId = UPDATE;
             updateButtonActive = true;
@@ -938,7 +938,7 @@ namespace SOS_tool
             {
                 fileReader.Close();
                 view.Show_firmware_info(SOS_tool.Properties.Messages.Internal_application_error + " ERR:0001", true, true);
-                firmwareLabelMessageId = 7;
+                firmwareLabelMessageId = INTERNAL_APPLICATION_ERROR;
                 internalErrorId = " ERR:0001";
             }
             return tdeviceIndex;

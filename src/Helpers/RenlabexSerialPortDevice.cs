@@ -111,7 +111,7 @@ namespace SOS_tool.Helpers
 
             switch (deviceTypeId)
             {
-                case 1:
+                case (int)DEVICE_TYPE.Perfect_SOS_AI:
                     result = "Perfect-SOS-AI";
                     break;
                 default:

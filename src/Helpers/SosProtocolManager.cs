@@ -20,7 +20,7 @@ namespace SOS_tool.Helpers
             {
                 message += "\r";
             }
-            return Encoding.GetEncoding(65001).GetBytes(message);
+            return Encoding.UTF8.GetBytes(message);
         }
 
         /// <summary>
@@ -32,7 +32,7 @@ namespace SOS_tool.Helpers
             string message = "";
             try
             {
-                message = Encoding.GetEncoding(65001).GetString(data);
+                message = Encoding.UTF8.GetString(data);
             }
             catch (Exception)
             {
@@ -116,9 +116,9 @@ namespace SOS_tool.Helpers
                                 string sub_data = frame.Substring((int)start_position_num, 32);
                                 string sum_crc = frame.Substring((int)end_position_cut, 4);
 
-                                // The command is forced to 2 even when a BCMD field in the same
-                                // message set another value.
-                                appData.btlCmd = 0x02;
+                                // The command is forced to trcRead even when a BCMD field in the
+                                // same message set another value.
+                                appData.btlCmd = (int)eTransactions.trcRead;
 
                                 appData.btlAddr = Convert.ToInt32(sub_address, 16);
                                 appData.btlData = sub_data;

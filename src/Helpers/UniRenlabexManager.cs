@@ -24,7 +24,7 @@ namespace SOS_tool.Helpers
         public static byte[] SetDataInBuffer(string message)
         {
             // Sizing and the length field use the UTF-8 byte count of the payload.
-            var data = Encoding.GetEncoding(65001).GetBytes(message);
+            var data = Encoding.UTF8.GetBytes(message);
             var bytes = new byte[data.Length + 7];
             bytes[0] = 0x1F;
             bytes[1] = 0x01;
@@ -181,7 +181,7 @@ namespace SOS_tool.Helpers
                             if (calCrc == rxDataCrc)
                             {
                                 // The payload is decoded as UTF-8, as sending encodes it.
-                                strFrame = Encoding.GetEncoding(65001).GetString(rxBuffer, 0, rxDataSize);
+                                strFrame = Encoding.UTF8.GetString(rxBuffer, 0, rxDataSize);
                             }
                         }
                         catch (Exception)
