@@ -486,7 +486,7 @@ namespace SOS_tool
 
         }
 
-        public void Test()
+        public void VSearchForDevices()
         {
             deviceManager.Search_for_device();
         }
@@ -698,12 +698,12 @@ namespace SOS_tool
                         fr.Set_crc(substrings[2].Substring(0, 4));
 
                         string s = fr.Get_address() + fr.Get_data();
-                        byte[] tmpTArray = new byte[20];
+                        byte[] recordBytes = new byte[20];
                         for (int i = 0; i < 20; i++)
                         {
-                            tmpTArray[i] = Convert.ToByte(s.Substring(i * 2, 2), 16);
+                            recordBytes[i] = Convert.ToByte(s.Substring(i * 2, 2), 16);
                         }
-                        ushort ccrc = SosProtocolManager.Calculate_modbus_crc_v2(tmpTArray, tmpTArray.Length);
+                        ushort ccrc = SosProtocolManager.Calculate_modbus_crc_v2(recordBytes, recordBytes.Length);
                         ushort crc = fr.Get_crc();
                         if (ccrc == crc)
                         {

@@ -71,7 +71,7 @@ namespace SOS_tool
                     presenter.VDeviceSelected(devicesComboBox.Text, devicesComboBox.SelectedIndex);
                 }
             };
-            Place(this, new Button { Text = "↻" }, "refreshButton", 580, 35, 40, 26).Click += (s, e) => presenter.Test();
+            Place(this, new Button { Text = "↻" }, "refreshButton", 580, 35, 40, 26).Click += (s, e) => presenter.VSearchForDevices();
             Place(this, deviceLabel, "deviceLabel", 12, 66, 600, 20);
             Place(this, devicePictureBox, "devicePictureBox", 630, 36, 78, 78);
 

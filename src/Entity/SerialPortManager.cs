@@ -20,9 +20,9 @@ namespace SOS_tool.Entity
         {
             detectedDevices = new List<RenlabexSerialPortDevice>();
             mWatcher = new RenlabexSerialPortWatcher();
-            mWatcher.NewDeviceFound += (comName) =>
+            mWatcher.NewDeviceFound += (device) =>
             {
-                detectedDevices.Add(comName);
+                detectedDevices.Add(device);
             };
             mWatcher.SearchStarted += () =>
             {

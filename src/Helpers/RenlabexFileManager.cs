@@ -35,19 +35,18 @@ namespace SOS_tool.Helpers
         public static bool CheckFileCompatibility(string filePath, int manufacturerId, int deviceTypeId)
         {
             bool result = false;
-            int versionFlag = -1;
             try
             {                
                 StreamReader sr = File.OpenText(filePath);
 
                 //Sprawdzenie testowej sekwencji w pliku
-                string fileStuff = sr.ReadLine();
+                string firstLine = sr.ReadLine();
                 sr.Close();
 
-                int manufacturerFlag = Convert.ToInt32(fileStuff.Substring(11, 2), 16);
-                versionFlag = Convert.ToInt32(fileStuff.Substring(13, 2), 16);
+                int manufacturerFlag = Convert.ToInt32(firstLine.Substring(11, 2), 16);
+                int deviceTypeFlag = Convert.ToInt32(firstLine.Substring(13, 2), 16);
 
-                if (manufacturerFlag == manufacturerId && versionFlag == deviceTypeId)
+                if (manufacturerFlag == manufacturerId && deviceTypeFlag == deviceTypeId)
                 {
                     result = true;
                 }
@@ -65,10 +64,10 @@ namespace SOS_tool.Helpers
             {
                 //odczytaj pierwszą linię pliku
                 StreamReader sr = File.OpenText(filePath);
-                string fileStuff = sr.ReadLine();
+                string firstLine = sr.ReadLine();
                 sr.Close();
 
-                firmwareVersion = (Convert.ToInt32(fileStuff.Substring(15, 2), 16) << 8) + Convert.ToInt32(fileStuff.Substring(17, 2), 16);
+                firmwareVersion = (Convert.ToInt32(firstLine.Substring(15, 2), 16) << 8) + Convert.ToInt32(firstLine.Substring(17, 2), 16);
             }
             catch (Exception) { }
 

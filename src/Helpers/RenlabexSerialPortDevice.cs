@@ -146,11 +146,11 @@ namespace SOS_tool.Helpers
 
             try
             {
-                int modeOffset = Config.IndexOf("#FIRM=");
-                if (modeOffset >= 0)
+                int firmOffset = Config.IndexOf("#FIRM=");
+                if (firmOffset >= 0)
                 {
                     //6 to przesunięcie o etykietę, 8 to przesunięcie bajtu starszego
-                    result = Convert.ToInt32(Config.Substring(modeOffset + 6, 2) + Config.Substring(modeOffset + 8, 2), 16);
+                    result = Convert.ToInt32(Config.Substring(firmOffset + 6, 2) + Config.Substring(firmOffset + 8, 2), 16);
                 }
             }
             catch (Exception) { }

@@ -21,7 +21,7 @@ namespace SOS_tool.Helpers
         private int smDiscover;
         private string receivedData = "";
         private string responsePattern;
-        public event Action<RenlabexSerialPortDevice> NewDeviceFound = (RenlabexSerialPortDevice comPort) => { };
+        public event Action<RenlabexSerialPortDevice> NewDeviceFound = (RenlabexSerialPortDevice device) => { };
         public event Action SearchStarted = () => { };
         public event Action SearchStopped = () => { };
         public event Action<string> DataReceived = (string data) => { };
