@@ -134,8 +134,7 @@ namespace SOS_tool
                 else
                 {
                     // jeżeli została wybrana opcja internetowa pliku z firmwarem
-                    int tmpVer = await onlineUpdateManager.CheckConfigFileAsync(choosenManufacturerId, choosenDeviceType);
-                    Set_online_availability_info(tmpVer);
+                    Set_online_availability_info(await onlineUpdateManager.CheckConfigFileAsync(choosenManufacturerId, choosenDeviceType));
                 }
             }
         }
@@ -158,8 +157,7 @@ namespace SOS_tool
                 {
                     if (devIsConnected)
                     {
-                        int tmpVer = await onlineUpdateManager.CheckConfigFileAsync(choosenManufacturerId, choosenDeviceType);
-                        Set_online_availability_info(tmpVer);
+                        Set_online_availability_info(await onlineUpdateManager.CheckConfigFileAsync(choosenManufacturerId, choosenDeviceType));
                     }
                     else
                     {
@@ -685,9 +683,7 @@ namespace SOS_tool
             try
             {
                 FirmwareRecord fr = new FirmwareRecord();
-                string line;
-
-                line = fileReader.ReadLine();
+                string line = fileReader.ReadLine();
                 if (line != null)
                 {
                     string[] substrings = line.Split(' ');
@@ -1050,7 +1046,7 @@ namespace SOS_tool
                 byte[] packet = SosProtocolManager.SetDataInBuffer("#FLSH:" + dataAddress + "." + data + "," + crc);
                 deviceManager.Send_data_to_device(workingComName, packet);
                 readedLines++;
-                float wp = (float)readedLines / (float)firmwareFileRecordsNumber * 100.0f;
+                float wp = (float)readedLines / firmwareFileRecordsNumber * 100.0f;
                 view.Show_firmware_info(SOS_tool.Properties.Messages.Flashing + " ( " + wp.ToString("F1") + "% )", true, false);
                 firmwareLabelMessageId = FLASHING;
                 return true;

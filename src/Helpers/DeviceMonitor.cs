@@ -55,9 +55,7 @@ namespace SOS_tool.Helpers
             devIF.dbcc_reserved = 0;
             devIF.dbcc_classguid = InterfaceClassGuid;
 
-            IntPtr devIFBuffer = IntPtr.Zero;
-            
-            devIFBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(devIF));
+            IntPtr devIFBuffer = Marshal.AllocHGlobal(Marshal.SizeOf(devIF));
             Marshal.StructureToPtr(devIF, devIFBuffer, false);
 
             RegisterDeviceNotification(Handle, devIFBuffer, DEVICE_NOTIFY_WINDOW_HANDLE);

@@ -112,9 +112,9 @@ namespace SOS_tool.Helpers
                                 // The fixed widths 8, 32 and 4 are counted from each separator. A
                                 // shorter frame throws and aborts the parse. The address and
                                 // checksum are hex.
-                                string sub_address = frame.Substring((int)init_position_cut, 8);
-                                string sub_data = frame.Substring((int)start_position_num, 32);
-                                string sum_crc = frame.Substring((int)end_position_cut, 4);
+                                string sub_address = frame.Substring(init_position_cut, 8);
+                                string sub_data = frame.Substring(start_position_num, 32);
+                                string sum_crc = frame.Substring(end_position_cut, 4);
 
                                 // The command is forced to trcRead even when a BCMD field in the
                                 // same message set another value.
